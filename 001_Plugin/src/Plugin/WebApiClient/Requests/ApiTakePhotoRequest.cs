@@ -1,0 +1,14 @@
+using Newtonsoft.Json;
+using System;
+
+namespace LormeDor.Front.Plugins.GalnoZo.WebApiClient.Requests
+{
+	public class ApiTakePhotoRequest
+	{
+		[JsonProperty("session_id")]
+		public Guid Id { get; set; }
+
+		[JsonProperty("timestamp")]
+		public string Timestamp { get; set; } = "0";
+	}
+}

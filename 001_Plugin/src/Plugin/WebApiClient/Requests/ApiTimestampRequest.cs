@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace LormeDor.Front.Plugins.GalnoZo.WebApiClient.Requests
+{
+	public class ApiTimestampRequest
+	{
+		[JsonProperty("timestamp")]
+		public string Timestamp { get; set; } = "0";
+	}
+}
