@@ -27,5 +27,11 @@ namespace LormeDor.Plugins.Invoicebox.Utils
         public static bool CompareSecurityJob(JObject securityJob, string destination, string value) =>
             securityJob.GetJsonString("destination").EndsWith(destination, StringComparison.InvariantCultureIgnoreCase) &&
                 securityJob.GetJsonString("value").EndsWith(value, StringComparison.InvariantCultureIgnoreCase);
+
+        /// <summary>
+        /// Значение свойства строкой, пустая строка если свойства нет
+        /// </summary>
+        public static string GetJsonString(this JObject json, string name) =>
+            json[name]?.ToString() ?? string.Empty;
     }
 }

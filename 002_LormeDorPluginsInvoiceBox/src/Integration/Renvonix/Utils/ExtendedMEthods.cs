@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Reflection;
 
-namespace LormeDor.Plugins.Invoicebox.RPCMethods
+namespace LormeDor.Plugins.Invoicebox.Extensions
 {
     public static class EnumExtensions
     {
@@ -19,6 +21,12 @@ namespace LormeDor.Plugins.Invoicebox.RPCMethods
                         .GetCustomAttributes(typeof(DescriptionAttribute), false);
                     return attributes.Length == 0 ? value.ToString() : attributes[0].Description;
                 });
+        }
+
+        public static IEnumerable<T> Last<T>(this IEnumerable<T> source, int count)
+        {
+            var list = source.ToList();
+            return list.Skip(Math.Max(0, list.Count - count));
         }
     }
 }

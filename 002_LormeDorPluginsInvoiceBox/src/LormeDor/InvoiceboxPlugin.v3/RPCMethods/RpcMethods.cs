@@ -66,7 +66,7 @@ namespace LormeDor.Plugins.Invoicebox.RPCMethods
             catch(EntityAlreadyInUseException alreadyInUseException)
             {
                 PluginContext.Log.Error(string.Format("Error in PayOrder method {0}", alreadyInUseException));
-                OrderService.Cache.Add(Guid.Parse(merchantOrderId), InvoiceboxPlugin.ExternalPayType.Id, amount);
+                Services.OrderService.Cache.Add(Guid.Parse(merchantOrderId), InvoiceboxPlugin.ExternalPayType.Id, amount);
                 return new NotificationSuccess()
                 {
                     Status = "success"

@@ -83,7 +83,7 @@ namespace LormeDor.Front.Plugins.GalnoZo.WebApiClient.Dto.Helpers
 
 			foreach(var product in products)
 			{
-				if (product.Type == ProductType.Dish)
+				if (product.Type == ProductType.Dish || product.Type == ProductType.Goods)
 				{
 					var dishItem = new ApiMenuItem
 					{
