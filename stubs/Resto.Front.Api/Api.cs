@@ -25,10 +25,10 @@ namespace Resto.Front.Api
     /// <summary>What iikoFront hands to a plug-in: static services, plus an instance view of the running plug-in.</summary>
     public sealed class PluginContext
     {
-        public static ILog Log { get; set; }
-        public static IOperationService Operations { get; set; }
-        public static INotificationService Notifications { get; set; }
-        public static IIntegrationService Integration { get; set; }
+        public static ILog Log { get; internal set; }
+        public static IOperationService Operations { get; internal set; }
+        public static INotificationService Notifications { get; internal set; }
+        public static IIntegrationService Integration { get; internal set; }
         internal static Action ShutdownAction { get; set; }
 
         public static void Shutdown() => ShutdownAction?.Invoke();
