@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using LormeDor.Plugins.Invoicebox;
 using LormeDor.Plugins.Invoicebox.DB;
 using LormeDor.Plugins.Invoicebox.Services;
@@ -29,7 +30,7 @@ namespace LormeDor.Plugins.Tests
         }
 
         [Fact]
-        public void PaymentScreenWarnsOfWrongPaymentTypeOnly()
+        public async Task PaymentScreenWarnsOfWrongPaymentTypeOnly()
         {
             var wrong = _f.NewOrder();
             var right = _f.NewOrder();
@@ -48,7 +49,7 @@ namespace LormeDor.Plugins.Tests
         }
 
         [Fact]
-        public void OrderClosedWithAnotherPaymentCancelsInvoiceboxOrder()
+        public async Task OrderClosedWithAnotherPaymentCancelsInvoiceboxOrder()
         {
             var order = _f.NewOrder();
             var invoice = _f.Bill(order);
@@ -73,7 +74,7 @@ namespace LormeDor.Plugins.Tests
         }
 
         [Fact]
-        public void ManualPaymentIsDeletedWhenARuleFails()
+        public async Task ManualPaymentIsDeletedWhenARuleFails()
         {
             var hall = _f.NewOrder(_f.Hall);
             _f.Host.AddPayment(hall, _f.Manual, hall.ResultSum, _f.Cashier);
@@ -102,7 +103,7 @@ namespace LormeDor.Plugins.Tests
         }
 
         [Fact]
-        public void ManualPaymentIsKeptAndWarnsWhileInvoiceboxOrderIsNotCompleted()
+        public async Task ManualPaymentIsKeptAndWarnsWhileInvoiceboxOrderIsNotCompleted()
         {
             var order = _f.NewOrder();
             _f.Bill(order);
@@ -114,7 +115,7 @@ namespace LormeDor.Plugins.Tests
         }
 
         [Fact]
-        public void PayWithManualPaymentCancelsOnlyAnUncompletedInvoiceboxOrder()
+        public async Task PayWithManualPaymentCancelsOnlyAnUncompletedInvoiceboxOrder()
         {
             var paid = _f.NewOrder();
             var paidInvoice = _f.Bill(paid);
@@ -137,19 +138,19 @@ namespace LormeDor.Plugins.Tests
         }
 
         [Fact]
-        public void ClosingCafeSessionDropsWaitingPayments()
+        public async Task ClosingCafeSessionDropsWaitingPayments()
         {
             var order = _f.NewOrder();
             var invoice = _f.Bill(order);
             _f.Host.OpenOrder(order);
-            _f.Server.PayAsync(invoice.Id).Wait();
+            await _f.Server.PayAsync(invoice.Id);
             Assert.True(OrderService.Cache.Contains(order.Id));
 
             _f.Host.CloseCafeSession();
             _f.Host.CloseScreen();
 
             Assert.False(OrderService.Cache.Contains(order.Id));
-            System.Threading.Thread.Sleep(2500);
+            await Task.Delay(2500);
             Assert.Empty(order.Payments);
         }
     }

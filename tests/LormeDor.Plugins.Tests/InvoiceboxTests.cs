@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using LormeDor.Plugins.Invoicebox;
 using LormeDor.Plugins.Invoicebox.DB;
 using LormeDor.Plugins.Invoicebox.DTOs;
@@ -101,12 +102,12 @@ namespace LormeDor.Plugins.Tests
         }
 
         [Fact]
-        public void PaidLinkClosesOrderWithExternalPayment()
+        public async Task PaidLinkClosesOrderWithExternalPayment()
         {
             var order = _f.NewOrder();
             var invoice = _f.Bill(order);
 
-            var answer = _f.Server.PayAsync(invoice.Id).Result;
+            var answer = await _f.Server.PayAsync(invoice.Id);
 
             Assert.Contains("\"status\":\"success\"", answer);
             Assert.Equal(OrderStatus.Closed, order.Status);
@@ -116,13 +117,13 @@ namespace LormeDor.Plugins.Tests
         }
 
         [Fact]
-        public void PaymentForOrderOnEditScreenWaitsForTheTimer()
+        public async Task PaymentForOrderOnEditScreenWaitsForTheTimer()
         {
             var order = _f.NewOrder();
             var invoice = _f.Bill(order);
             _f.Host.OpenOrder(order);
 
-            Assert.Contains("\"status\":\"success\"", _f.Server.PayAsync(invoice.Id).Result);
+            Assert.Contains("\"status\":\"success\"", await _f.Server.PayAsync(invoice.Id));
             Assert.True(OrderService.Cache.Contains(order.Id));
             Assert.Empty(order.Payments);
 
@@ -133,32 +134,32 @@ namespace LormeDor.Plugins.Tests
         }
 
         [Fact]
-        public void PaymentForDeletedOrderAnswersOrderNotFound()
+        public async Task PaymentForDeletedOrderAnswersOrderNotFound()
         {
             var order = _f.NewOrder();
             var invoice = _f.Bill(order);
             _f.Host.DeleteOrder(order);
 
-            Assert.Contains("order_not_found", _f.Server.PayAsync(invoice.Id).Result);
+            Assert.Contains("order_not_found", await _f.Server.PayAsync(invoice.Id));
         }
 
         [Fact]
-        public void GetStatusSendsRequestedNumberOfLogLines()
+        public async Task GetStatusSendsRequestedNumberOfLogLines()
         {
-            var answer = _f.Server.SendRpcAsync(_f.Merchant.MerchantId, "getStatus", new { logQuantity = 5 }).Result;
+            var answer = await _f.Server.SendRpcAsync(_f.Merchant.MerchantId, "getStatus", new { logQuantity = 5 });
 
             Assert.Contains("\"status\":\"success\"", answer);
             Assert.Equal(5, _f.Server.StatusReports.Last().Logs.Count);
         }
 
         [Fact]
-        public void ConnectionCheckReconnectsAfterServerRestart()
+        public async Task ConnectionCheckReconnectsAfterServerRestart()
         {
             _f.Server.Restart();
 
             Front.WaitFor(() => _f.Server.IsGateConnected(_f.Merchant.MerchantId), 15);
             var order = _f.NewOrder();
-            Assert.Contains("success", _f.Server.PayAsync(_f.Bill(order).Id).Result);
+            Assert.Contains("success", await _f.Server.PayAsync(_f.Bill(order).Id));
         }
     }
 }
