@@ -115,12 +115,20 @@ namespace LormeDor.Plugins.Example
                 Console.WriteLine(bill.AfterFooter);
                 var invoiceOrder = server.Orders.Values.Single(o => o.MerchantOrderId == order.Id.ToString());
                 Print($"Invoicebox order {invoiceOrder.Id}: {invoiceOrder.Status}, basket",
-                    invoiceOrder.BasketItems.Select(b => $"{b.Name} x{b.Quantity:0.##} {b.Amount:0.##} ₽, {b.VatCode}, НДС {b.TotalVatAmount}"));
+                    invoiceOrder.BasketItems.Select(b => $"{b.Name} x{b.Quantity:0.##} {b.Amount:0.##} ₽, {b.VatCode}, НДС {b.TotalVatAmount:0.##}"));
 
                 Console.WriteLine("-- The customer pays the link");
                 Console.WriteLine($"Gate answer: {server.PayAsync(invoiceOrder.Id).Result}");
                 Console.WriteLine($"Order {order.Number}: {order.Status}, payments: " +
                                   string.Join(", ", order.Payments.Select(p => $"{p.Type.Name} {p.Sum} ₽")));
+
+                Console.WriteLine("-- The bill of another order is cancelled");
+                var cancelled = host.CreateOrder(Invoicebox, new OrderProductItem(Tea, 2));
+                host.PrintBill(cancelled);
+                host.CancelBill(cancelled);
+                var cancelledInvoice = server.Orders.Values.Single(o => o.MerchantOrderId == cancelled.Id.ToString());
+                Console.WriteLine($"Invoicebox order {cancelledInvoice.Id}: {cancelledInvoice.Status}");
+                Print("Messages", host.Snapshot(host.Messages).Skip(1));
                 host.Unload();
             }
         }
