@@ -37,6 +37,7 @@ namespace LormeDor.Plugins.Tests
         public readonly Product Sauce = new Product { Name = "Соус", Type = ProductType.Modifier, Price = 30, TaxPercent = 20 };
         public readonly InvoiceboxPlugin Plugin;
         public readonly Merchant Merchant;
+        public readonly System.Collections.Generic.List<string> StartMessages;
 
         public InvoiceboxFixture()
         {
@@ -58,6 +59,7 @@ namespace LormeDor.Plugins.Tests
             Merchant = Server.Merchants.Single();
 
             Plugin = Host.Load<InvoiceboxPlugin>();
+            StartMessages = Host.Snapshot(Host.Messages);
         }
 
         public Order NewOrder(OrderType type = null) =>

@@ -32,8 +32,7 @@ namespace LormeDor.Plugins.Tests
             Assert.Equal(_f.External.Id.ToString(), status.ExternalSettings.PaymentTypeId);
             Assert.Contains(status.Logs, l => l.Contains("WebSocketClient instance constructed"));
             Assert.Equal(_f.Merchant.QrDescription, InvoiceboxPlugin.ChequeInfo.DataInvoicebox.Settings.QrDescription);
-            Assert.True(_f.Said("Invoicebox плагин успешно запущен!"));
-            Assert.False(_f.Said("[error]"));
+            Assert.Equal(new[] { "[notification] Invoicebox: Invoicebox плагин успешно запущен!" }, _f.StartMessages);
         }
 
         [Fact]
@@ -98,7 +97,7 @@ namespace LormeDor.Plugins.Tests
             Assert.Contains(_f.Merchant.FailedMessage, footer.Value);
             Assert.Equal("apiConnectionError", _f.Server.StatusReports.Last().TriggerNote);
             _f.Server.GateOpen = true;
-            Front.WaitFor(() => _f.Server.IsGateConnected(_f.Merchant.MerchantId));
+            Front.WaitFor(() => _f.Host.Log.Lines.Skip(from).Any(l => l.Contains("Connection restored!")));
         }
 
         [Fact]
@@ -155,9 +154,12 @@ namespace LormeDor.Plugins.Tests
         [Fact]
         public async Task ConnectionCheckReconnectsAfterServerRestart()
         {
+            var from = _f.Host.Log.Lines.Count;
+
             _f.Server.Restart();
 
-            Front.WaitFor(() => _f.Server.IsGateConnected(_f.Merchant.MerchantId), 15);
+            Front.WaitFor(() => _f.Host.Log.Lines.Skip(from).Any(l => l.Contains("Connection restored!")), 15);
+            Assert.True(_f.Server.IsGateConnected(_f.Merchant.MerchantId));
             var order = _f.NewOrder();
             Assert.Contains("success", await _f.Server.PayAsync(_f.Bill(order).Id));
         }
