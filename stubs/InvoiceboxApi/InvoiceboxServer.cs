@@ -413,19 +413,12 @@ namespace InvoiceboxApi
 
         private async Task Status(HttpContext context)
         {
-            var merchant = Authorize(context);
-            if (merchant == null)
+            var request = await ReadAuthorized(context);
+            if (request == null)
             {
-                await Unauthorized(context);
                 return;
             }
-            var raw = await ReadText(context);
-            var body = Parse(raw);
-            if (body == null)
-            {
-                await Error(context, 400, "validation_error", "Invalid JSON");
-                return;
-            }
+            var (merchant, body, raw) = request.Value;
 
             var report = body.ToObject<StatusReport>(JsonSerializer.Create(InSettings));
             report.TokenMerchantId = merchant.MerchantId;
@@ -446,19 +439,12 @@ namespace InvoiceboxApi
 
         private async Task CreateOrder(HttpContext context)
         {
-            var merchant = Authorize(context);
-            if (merchant == null)
+            var request = await ReadAuthorized(context);
+            if (request == null)
             {
-                await Unauthorized(context);
                 return;
             }
-            var raw = await ReadText(context);
-            var body = Parse(raw);
-            if (body == null)
-            {
-                await Error(context, 400, "validation_error", "Invalid JSON");
-                return;
-            }
+            var (merchant, body, raw) = request.Value;
 
             var order = body.ToObject<InvoiceOrder>(JsonSerializer.Create(InSettings));
             if (order.MerchantId != null && order.MerchantId != merchant.MerchantId)
@@ -767,6 +753,25 @@ namespace InvoiceboxApi
             {
                 return await reader.ReadToEndAsync();
             }
+        }
+
+        /// <summary>The merchant of the bearer token and the JSON body; null once 401 or 400 is answered.</summary>
+        private async Task<(Merchant Merchant, JObject Body, string Raw)?> ReadAuthorized(HttpContext context)
+        {
+            var merchant = Authorize(context);
+            if (merchant == null)
+            {
+                await Unauthorized(context);
+                return null;
+            }
+            var raw = await ReadText(context);
+            var body = Parse(raw);
+            if (body == null)
+            {
+                await Error(context, 400, "validation_error", "Invalid JSON");
+                return null;
+            }
+            return (merchant, body, raw);
         }
 
         private static async Task<JObject> ReadBody(HttpContext context)

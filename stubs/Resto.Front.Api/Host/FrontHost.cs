@@ -151,7 +151,7 @@ namespace Resto.Front.Api.Host
             foreach (var handler in Handlers(_paymentScreenHandlers))
                 AsCashier(() => handler(order, _pos, this, _viewManager));
             ShowScreen(new OrderPayScreen(order));
-            _paymentScreenUpdated.Raise((new PaymentScreenUpdatedContext(order.Id, order.Payments), _viewManager));
+            RaisePaymentScreenUpdated(order);
         }
 
         /// <summary>The cashier adds a payment on the payment screen.</summary>
@@ -165,7 +165,7 @@ namespace Resto.Front.Api.Host
                 AsCashier(() => processor.OnPaymentAdded(order, item, cashier, this, _pos, _viewManager, new PaymentDataContext()));
             Changed(order);
             if (CurrentScreen is IOrderPayScreen screen && screen.Order.Id == order.Id)
-                _paymentScreenUpdated.Raise((new PaymentScreenUpdatedContext(order.Id, order.Payments), _viewManager));
+                RaisePaymentScreenUpdated(order);
             return item;
         }
 
@@ -224,6 +224,9 @@ namespace Resto.Front.Api.Host
             CurrentScreen = screen;
             _screenChanged.Raise(screen);
         }
+
+        private void RaisePaymentScreenUpdated(Order order) =>
+            _paymentScreenUpdated.Raise((new PaymentScreenUpdatedContext(order.Id, order.Payments), _viewManager));
 
         private void Changed(Order order) => _orderChanged.Raise(new EntityChangedEventArgs<IOrder>(order));
 
@@ -301,12 +304,7 @@ namespace Resto.Front.Api.Host
         internal void Guard(Action handler) => Guard<object>(() => { handler(); return null; });
 
         // ---- IIntegrationService
-        public IDisposable AddButton(Button button)
-        {
-            lock (_sync)
-                _buttons[button.Caption] = () => button.Callback(_viewManager, _pos);
-            return new Unsubscriber(() => { lock (_sync) _buttons.Remove(button.Caption); });
-        }
+        public IDisposable AddButton(Button button) => AddButton(button.Caption, () => button.Callback(_viewManager, _pos));
 
         public string GetDataStorageDirectoryPath() => DataDirectory;
 
@@ -392,10 +390,13 @@ namespace Resto.Front.Api.Host
             Changed((Order)order);
         }
 
-        public IDisposable AddButtonToPluginsMenu(string caption, Action<(IViewManager, IReceiptPrinter)> handler)
+        public IDisposable AddButtonToPluginsMenu(string caption, Action<(IViewManager, IReceiptPrinter)> handler) =>
+            AddButton(caption, () => handler((_viewManager, _pos)));
+
+        private IDisposable AddButton(string caption, Action press)
         {
             lock (_sync)
-                _buttons[caption] = () => handler((_viewManager, _pos));
+                _buttons[caption] = press;
             return new Unsubscriber(() => { lock (_sync) _buttons.Remove(caption); });
         }
 
