@@ -182,7 +182,7 @@ namespace LormeDor.Plugins.Invoicebox
                     var productCatalogID = productItem.Product.Id;
                     var productName = productItem.Product.Name;
                     var size = productItem.Size;
-                    var assignedModifier = productItem.AssignedModifiers.Select(m => new ItemModifiers(m)).ToList();
+                    var assignedModifier = productItem.AssignedModifiers.Select(m => new ItemModifiers(m) { Price = Math.Round(m.Price * sale, 2, MidpointRounding.AwayFromZero) }).ToList();
                     var taxPercent = productItem.TaxPercent;
                     var amount = productItem.Amount;
                     return new Item(productID, productCatalogID, productName, size, Math.Round(productItem.Price * sale, 2, MidpointRounding.AwayFromZero), (Math.Round(productItem.Price * sale, 2, MidpointRounding.AwayFromZero) * productItem.Amount), amount,
@@ -200,7 +200,7 @@ namespace LormeDor.Plugins.Invoicebox
                         compoundItem.PrimaryComponent.Product.Name, compoundItem.Size,
                         Math.Round(compoundItem.PrimaryComponent.Price * sale, 2, MidpointRounding.AwayFromZero),
                         Math.Round(compoundItem.PrimaryComponent.Price * sale, 2, MidpointRounding.AwayFromZero) *
-                        compoundItem.Amount, compoundItem.Amount, allModifiers.Select(m => new ItemModifiers(m)).ToList(),
+                        compoundItem.Amount, compoundItem.Amount, allModifiers.Select(m => new ItemModifiers(m) { Price = Math.Round(m.Price * sale, 2, MidpointRounding.AwayFromZero) }).ToList(),
                         compoundItem.PrimaryComponent.TaxPercent);
 
                 default:

@@ -66,9 +66,10 @@ namespace LormeDor.Plugins.Tests
             var basket = invoice.BasketItems.Select(b => $"{b.Name} {b.Amount:0.##} {b.AmountWoVat:0.##} {b.TotalVatAmount:0.##} {b.VatCode}");
             Assert.Equal(new[]
             {
-                "Чай 90 90 0 RUS_VAT0", "Суп 99 90 18 RUS_VAT10", "Стейк 108 90 18 RUS_VAT20", "Соус 30 25 5 RUS_VAT20", "Хлеб 45 45 0 VATNONE"
+                "Чай 90 90 0 RUS_VAT0", "Суп 99 90 18 RUS_VAT10", "Стейк 108 90 18 RUS_VAT20", "Соус 27 22.5 4.5 RUS_VAT20", "Хлеб 45 45 0 VATNONE"
             }, basket);
-            Assert.Equal(41m, invoice.VatAmount);
+            Assert.Equal(invoice.Amount, invoice.BasketItems.Sum(b => b.TotalAmount));
+            Assert.Equal(40.5m, invoice.VatAmount);
             Assert.Equal(invoice.Id, InvoiceboxDb.GetInvoiceboxOrderId(order.Id));
         }
 
@@ -105,6 +106,9 @@ namespace LormeDor.Plugins.Tests
         {
             var order = _f.NewOrder();
             var invoice = _f.Bill(order);
+            var notPaid = new { amount = order.ResultSum, status = "canceled", merchantOrderId = order.Id.ToString() };
+            Assert.Contains("\"status\":\"success\"", await _f.Server.SendRpcAsync(_f.Merchant.MerchantId, "updateOrder", notPaid));
+            Assert.Empty(order.Payments);
 
             var answer = await _f.Server.PayAsync(invoice.Id);
 
@@ -128,7 +132,8 @@ namespace LormeDor.Plugins.Tests
 
             _f.Host.CloseScreen();
 
-            Front.WaitFor(() => order.Payments.Any(p => p.Type.Id == _f.External.Id));
+            Front.WaitFor(() => order.Status == OrderStatus.Closed);
+            Assert.Equal(_f.External.Id, Assert.Single(order.Payments).Type.Id);
             Front.WaitFor(() => !OrderService.Cache.Contains(order.Id));
         }
 
@@ -149,6 +154,19 @@ namespace LormeDor.Plugins.Tests
 
             Assert.Contains("\"status\":\"success\"", answer);
             Assert.Equal(5, _f.Server.StatusReports.Last().Logs.Count);
+        }
+
+        [Fact]
+        public void DisconnectedGateStaysClosedUntilTheNextStart()
+        {
+            WebSocketClient.GetInstance().Disconnect();
+            Front.WaitFor(() => !_f.Server.IsGateConnected(_f.Merchant.MerchantId));
+            System.Threading.Thread.Sleep(4000); // two connection checks (TimeWebSocketSecond = 2)
+            Assert.False(_f.Server.IsGateConnected(_f.Merchant.MerchantId));
+
+            InvoiceboxPlugin.StartWs();
+
+            Front.WaitFor(() => _f.Server.IsGateConnected(_f.Merchant.MerchantId));
         }
 
         [Fact]

@@ -30,6 +30,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
         private readonly OrderCheckinCache _purchaseCache;
         private static ZalrovoOverlay _overlay;
         private static Image        Image;
+        private static readonly object ImageLock = new object();
         private static VideoCaptureDevice Device;
 
         public Observer(ref OrderCheckinCache checkinCache, ref OrderCheckinCache purchaseCache)
@@ -165,7 +166,9 @@ namespace LormeDor.Front.Plugins.GalnoZo
 					orderCheckinCache.ItemsToAdd = new List<WebApiClient.Dto.ApiOrderItem>();
                     if (Device != null)
                     {
-	                    var img = (Image) Image?.Clone();
+	                    Image img;
+	                    lock (ImageLock)
+	                    	img = (Image) Image?.Clone();
 	                    if (img != null)
 	                    {
 		                    MemoryStream ms = new MemoryStream();
@@ -191,10 +194,14 @@ namespace LormeDor.Front.Plugins.GalnoZo
 
         internal static void Video_NewFrame(object sender, NewFrameEventArgs eventArgs)
         {
-            Image   = (Image) eventArgs.Frame.Clone();
-            var  frame = (Image) eventArgs.Frame.Clone();
-            var newBitmap = new Bitmap(frame, 640, 480);
-            _overlay.ChangeCurrentFrame(newBitmap);
+            lock (ImageLock)
+            {
+                Image?.Dispose();
+                Image   = (Image) eventArgs.Frame.Clone();
+            }
+            using (var  frame = (Image) eventArgs.Frame.Clone())
+            using (var newBitmap = new Bitmap(frame, 640, 480))
+                _overlay.ChangeCurrentFrame(newBitmap);
         }
         
         public ApiPredictResponse TakePhoto(Guid orderId)
@@ -210,7 +217,9 @@ namespace LormeDor.Front.Plugins.GalnoZo
 				        ApiPredictResponse predict    = null;
 				        if (Device != null)
 				        {
-					        var img = (Image) Image?.Clone();
+					        Image img;
+					        lock (ImageLock)
+					        	img = (Image) Image?.Clone();
 					        MemoryStream ms = new MemoryStream();
 					        img.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
 					        var bytes = ms.ToArray();
@@ -232,7 +241,9 @@ namespace LormeDor.Front.Plugins.GalnoZo
 			        ApiPredictResponse newPredict = null;
 			        if (Device != null)
 			        {
-				        var img = (Image) Image?.Clone();
+				        Image img;
+				        lock (ImageLock)
+				        	img = (Image) Image?.Clone();
 				        if (img != null)
 				        {
 					        MemoryStream ms = new MemoryStream();
@@ -340,6 +351,12 @@ namespace LormeDor.Front.Plugins.GalnoZo
 	    }
 	    public void Dispose()
 		{
+			if (Device != null)
+			{
+				Device.NewFrame -= Video_NewFrame;
+				Device.SignalToStop();
+				Device = null;
+			}
 			foreach (var subscription in _subscriptions)
 			{
 				try

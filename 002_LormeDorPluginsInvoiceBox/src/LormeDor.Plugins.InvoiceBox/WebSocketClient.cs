@@ -260,6 +260,8 @@ namespace LormeDor.Plugins.Invoicebox
     }
     public WebSocketClient Disconnect()
     {
+      _checkConnection?.Dispose();
+      _instance = null;
       this._ws.Close();
       return null;
     }

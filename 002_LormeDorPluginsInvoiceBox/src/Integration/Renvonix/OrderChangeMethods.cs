@@ -21,9 +21,11 @@ namespace LormeDor.Plugins.Invoicebox.RPCMethods
             string merchantOrderId, string merchantOrderIdVisible, string expirationDate, OrderSetting orderSetting = null, object[] fileIds = null, string additionalOrderId = null)
         {
             PluginContext.Log.Info($"onOrderStatusChange : Status - {status}");
+            if (status != Status.Completed.DisplayName())
+                return new NotificationSuccess { Status = "success" };
             try
             {
-                var credentials = PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER");
+                var credentials = PluginContext.Operations.AuthenticateByPin(Properties.AppSettings.Default.InvoiceUserPin);
                 var order = PluginContext.Operations.TryGetOrderById(Guid.Parse(merchantOrderId));
                 var session = PluginContext.Operations.CreateEditSession();
                 var payTypes = PluginContext.Operations.GetPaymentTypeById(paymentType);

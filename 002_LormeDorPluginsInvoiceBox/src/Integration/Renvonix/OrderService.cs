@@ -59,13 +59,14 @@ namespace LormeDor.Plugins.Invoicebox.RPCMethods
             {
                 if (order.Status < OrderStatus.Closed)
                 {
-                    var cred = PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER");
+                    var cred = PluginContext.Operations.AuthenticateByPin(Properties.AppSettings.Default.InvoiceUserPin);
                     var session = PluginContext.Operations.CreateEditSession();
                     var payTypes = PluginContext.Operations.GetPaymentTypeById(paymentType);
-                    if (order.Payments.FirstOrDefault(rce => rce.Id == payTypes.Id) == null)
+                    if (order.Payments.FirstOrDefault(rce => rce.Type.Id == payTypes.Id) == null)
                     {
                         session.AddPaymentItem(amount, null, payTypes, order);
                         PluginContext.Operations.SubmitChanges(cred, session);
+                        return false;
                     }
                     else
                     {

@@ -27,6 +27,14 @@ namespace LormeDor.Plugins.Invoicebox.RPCMethods
         public NotificationSuccess UpdateOrder(decimal amount, string status, string merchantOrderId)
         {
             PluginContext.Log.Info("OnOrderStatusChange : Status - " + status);
+            if (status != Status.Completed.DisplayName())
+            {
+                return new NotificationSuccess()
+                {
+                    Status = "success"
+                };
+            }
+
             try
             {
                 var order = PluginContext.Operations.TryGetOrderById(System.Guid.Parse(merchantOrderId));

@@ -89,6 +89,7 @@ namespace LormeDor.Plugins.Invoicebox.Services
                     {
                         editSession.AddPaymentItem(amount, null, payTypes, order);
                         PluginContext.Operations.SubmitChanges(iikoCredentials, editSession);
+                        return false;
                     }
                     else
                     {

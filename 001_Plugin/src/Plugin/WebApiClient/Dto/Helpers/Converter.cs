@@ -70,7 +70,7 @@ namespace LormeDor.Front.Plugins.GalnoZo.WebApiClient.Dto.Helpers
 				ItemId = modifierItem.Id.ToString(),
 				Id = modifierItem.Product.Id,
 				Name = modifierItem.Product.Name,
-				IsModifier = false,
+				IsModifier = true,
 				Quantity = modifierItem.Amount
 			};
 
