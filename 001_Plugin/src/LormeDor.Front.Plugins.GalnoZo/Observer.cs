@@ -166,9 +166,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
 					orderCheckinCache.ItemsToAdd = new List<WebApiClient.Dto.ApiOrderItem>();
                     if (Device != null)
                     {
-	                    Image img;
-	                    lock (ImageLock)
-	                    	img = (Image) Image?.Clone();
+	                    var img = CloneImage();
 	                    if (img != null)
 	                    {
 		                    MemoryStream ms = new MemoryStream();
@@ -204,6 +202,12 @@ namespace LormeDor.Front.Plugins.GalnoZo
                 _overlay.ChangeCurrentFrame(newBitmap);
         }
         
+        private static Image CloneImage()
+        {
+            lock (ImageLock)
+                return (Image) Image?.Clone();
+        }
+
         public ApiPredictResponse TakePhoto(Guid orderId)
         {
 	        var order = PluginContext.Operations.TryGetOrderById(orderId);
@@ -217,9 +221,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
 				        ApiPredictResponse predict    = null;
 				        if (Device != null)
 				        {
-					        Image img;
-					        lock (ImageLock)
-					        	img = (Image) Image?.Clone();
+					        var img = CloneImage();
 					        MemoryStream ms = new MemoryStream();
 					        img.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
 					        var bytes = ms.ToArray();
@@ -241,9 +243,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
 			        ApiPredictResponse newPredict = null;
 			        if (Device != null)
 			        {
-				        Image img;
-				        lock (ImageLock)
-				        	img = (Image) Image?.Clone();
+				        var img = CloneImage();
 				        if (img != null)
 				        {
 					        MemoryStream ms = new MemoryStream();
