@@ -113,7 +113,8 @@ namespace LormeDor.Plugins.Tests
         public void ClosedOrderConfirmsItsItemsAndClosesItsSession()
         {
             Load();
-            var order = _host.CreateOrder(_hall, new OrderProductItem(_soup, 2, new OrderModifierItem(_cheese, 1)), new OrderProductItem(_tea, 1));
+            var order = _host.CreateOrder(_hall, new OrderProductItem(_soup, 2, new OrderModifierItem(_cheese, 1)), new OrderProductItem(_tea, 1),
+                new OrderModifierItem(_sauce, 1));
             var sessionId = Server.CurrentSessionId.Value;
             var soupItem = (OrderProductItem)order.Items[0];
 
@@ -122,7 +123,7 @@ namespace LormeDor.Plugins.Tests
             var session = Server.GetSession(sessionId);
             Assert.False(session.IsOpen);
             var confirmed = session.ConfirmedItems.Select(i => $"{i.Name}|{i.Quantity:0}|{i.IsModifier}|{i.ParentId}");
-            Assert.Equal(new[] { "Суп|2|False|", $"Сыр|1|True|{soupItem.Id}", "Чай|1|False|" }, confirmed);
+            Assert.Equal(new[] { "Суп|2|False|", $"Сыр|1|True|{soupItem.Id}", "Чай|1|False|", "Соус|1|True|" }, confirmed);
             var purchases = Path.Combine(_host.DataDirectory, "PurchaseCache.json");
             Front.WaitFor(() => File.Exists(purchases) && File.ReadAllText(purchases).Contains(order.Id.ToString()));
             var checkins = Path.Combine(_host.DataDirectory, "CheckinCache.json");

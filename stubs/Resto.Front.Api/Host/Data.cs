@@ -100,7 +100,7 @@ namespace Resto.Front.Api.Host
         public Guid Id { get; } = Guid.NewGuid();
     }
 
-    public class OrderModifierItem : IOrderModifierItem
+    public class OrderModifierItem : IOrderModifierItem, IOrderRootItem
     {
         public OrderModifierItem(Product product, decimal amount)
         {
@@ -165,7 +165,7 @@ namespace Resto.Front.Api.Host
         /// <summary>Discount of the whole order, in money.</summary>
         public decimal Discount { get; set; }
 
-        public decimal FullSum => ItemList.OfType<OrderProductItem>().Sum(i => i.Sum);
+        public decimal FullSum => ItemList.OfType<OrderProductItem>().Sum(i => i.Sum) + ItemList.OfType<OrderModifierItem>().Sum(m => m.ResultSum);
         public decimal ResultSum => FullSum - Discount;
         public decimal ProcessedPaymentsSum => PaymentList.Where(p => p.IsProcessed).Sum(p => p.Sum);
     }

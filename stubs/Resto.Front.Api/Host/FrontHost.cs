@@ -127,7 +127,7 @@ namespace Resto.Front.Api.Host
         }
 
         // ---- acting as the front
-        public Order CreateOrder(IOrderType orderType, params OrderProductItem[] items)
+        public Order CreateOrder(IOrderType orderType, params IOrderRootItem[] items)
         {
             var order = new Order { OrderType = orderType };
             lock (_sync)
