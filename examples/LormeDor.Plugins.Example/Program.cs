@@ -73,7 +73,7 @@ namespace LormeDor.Plugins.Example
                 Print("Log", host.Log.Lines.Where(l => l.Contains("OrderCheckinCache") || l.Contains("Observer") || l.Contains("not loaded"))
                     .Select(l => l.Split('\n')[0]));
                 Console.WriteLine(plugin == null
-                    ? "The start stopped at the WPF overlay (ZalrovoOverlay → UiDispatcher): WPF does not run on this machine."
+                    ? "The start stopped at the WPF overlay (GalnoZoOverlay → UiDispatcher): WPF does not run on this machine."
                     : "GalnoZo plug-in started.");
 
                 host.PressButton("GalnoZo: Выгрузка меню");

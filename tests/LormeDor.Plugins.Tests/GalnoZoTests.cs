@@ -58,7 +58,7 @@ namespace LormeDor.Plugins.Tests
 
         private void Load()
         {
-            // The start goes up to the WPF overlay (ZalrovoOverlay → UiDispatcher), which does not run here.
+            // The start goes up to the WPF overlay (GalnoZoOverlay → UiDispatcher), which does not run here.
             Assert.Null(_host.Load<GalnoZoPlugin>());
             Assert.Contains(_host.Log.Lines, l => l.Contains("WindowsBase"));
         }

@@ -28,7 +28,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
         private readonly List<IDisposable> _subscriptions;
         private readonly OrderCheckinCache _checkinCache;
         private readonly OrderCheckinCache _purchaseCache;
-        private static ZalrovoOverlay _overlay;
+        private static GalnoZoOverlay _overlay;
         private static Image        Image;
         private static readonly object ImageLock = new object();
         private static VideoCaptureDevice Device;
@@ -45,7 +45,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
 			_subscriptions.Add(navigatingToPaymentScrSub);
 			var orderChangedSub = PluginContext.Notifications.OrderChanged.Subscribe(args => OnOrderChanged(args.Entity));
 			_subscriptions.Add(orderChangedSub);
-			_overlay = new ZalrovoOverlay(this);
+			_overlay = new GalnoZoOverlay(this);
 			this._subscriptions.Add(_overlay);
 			var sub = PluginContext.Notifications.ScreenChanged.Subscribe(OnScreenChanged);
 			this._subscriptions.Add(sub);

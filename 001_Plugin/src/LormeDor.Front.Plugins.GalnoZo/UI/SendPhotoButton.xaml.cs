@@ -15,7 +15,7 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
 
 		private void Click_Button_Click(object sender, RoutedEventArgs e)
 		{
-			ZalrovoOverlay.TakePhoto();
+			GalnoZoOverlay.TakePhoto();
 		}
 	}
 }

@@ -13,7 +13,7 @@ using Resto.Front.Api.DataContexts;
 
 namespace LormeDor.Front.Plugins.GalnoZo.UI
 {
-    internal class ZalrovoOverlay : IDisposable
+    internal class GalnoZoOverlay : IDisposable
     {
         private const uint EVENT_SYSTEM_MOVESIZEEND = 0x000B;
 
@@ -45,7 +45,7 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
 
         [DllImport(@"user32.dll", SetLastError = true)]
         internal static extern IntPtr SetWinEventHook(uint eventMin, uint eventMax, IntPtr hmodWinEventProc,
-            ZalrovoOverlay.WinEventProc lpfnWinEventProc, int idProcess, int idThread, uint dwflags);
+            GalnoZoOverlay.WinEventProc lpfnWinEventProc, int idProcess, int idThread, uint dwflags);
 
         [DllImport(@"user32.dll")]
         internal static extern int UnhookWinEvent(IntPtr hWinEventHook);
@@ -59,7 +59,7 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
 
         private static Process iikoFrontProcess;
 
-        public ZalrovoOverlay(Observer observer)
+        public GalnoZoOverlay(Observer observer)
         {
             _observer = observer;
             PrepareWindow();
