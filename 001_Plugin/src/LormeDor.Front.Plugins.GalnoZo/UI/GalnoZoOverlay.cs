@@ -22,7 +22,7 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
         public static Guid? CurrentOrder = null;
         
         private static SendPhotoButton buttonWindow;
-        private static SuggestionOverlay suggesstionWindow;
+        private static SuggestionOverlay suggestionWindow;
 
         internal delegate void WinEventProc(IntPtr hWinEventHook, uint iEvent, IntPtr hWnd, int idObject, int idChild,
             int dwEventThread, int dwmsEventTime);
@@ -76,7 +76,7 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
                         Left = 0
                     };
                     
-                    suggesstionWindow = new SuggestionOverlay
+                    suggestionWindow = new SuggestionOverlay
                     {
                         Top = 0,
                         Left = 0
@@ -90,18 +90,18 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
                         buttonWindow.Width = rectangle.Right - rectangle.Left - 14;
                     };
 
-                    suggesstionWindow.Loaded += (object sender, RoutedEventArgs args) =>
+                    suggestionWindow.Loaded += (object sender, RoutedEventArgs args) =>
                     {
                         var wndHandle = iikoFrontProcess.MainWindowHandle;
                         GetWindowRect(wndHandle, out var rectangle);
-                        suggesstionWindow.Height = rectangle.Bottom - rectangle.Top - 14;
-                        suggesstionWindow.Width = rectangle.Right - rectangle.Left - 14;
+                        suggestionWindow.Height = rectangle.Bottom - rectangle.Top - 14;
+                        suggestionWindow.Width = rectangle.Right - rectangle.Left - 14;
                     };
 
                     StartListeningForWindowChanges();
 
                     buttonWindow.Hide();
-                    suggesstionWindow.Hide();
+                    suggestionWindow.Hide();
                 }
             );
         }
@@ -130,10 +130,10 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
                     buttonWindow.Width = rectangle.Right - rectangle.Left - 14;
                     buttonWindow.Top = rectangle.Top + 7;
                     buttonWindow.Left = rectangle.Left + 7;
-                    suggesstionWindow.Height = rectangle.Bottom - rectangle.Top - 14;
-                    suggesstionWindow.Width = rectangle.Right - rectangle.Left - 14;
-                    suggesstionWindow.Top = rectangle.Top + 7;
-                    suggesstionWindow.Left = rectangle.Left + 7;
+                    suggestionWindow.Height = rectangle.Bottom - rectangle.Top - 14;
+                    suggestionWindow.Width = rectangle.Right - rectangle.Left - 14;
+                    suggestionWindow.Top = rectangle.Top + 7;
+                    suggestionWindow.Left = rectangle.Left + 7;
                 }
             );
         }
@@ -145,8 +145,8 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
             {
                 UiDispatcher.DispatcherCallback(() =>
                 {
-                    suggesstionWindow.HideView();
-                    suggesstionWindow.Show();
+                    suggestionWindow.HideView();
+                    suggestionWindow.Show();
                     buttonWindow.Show();
                 });
             }
@@ -155,8 +155,8 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
                 UiDispatcher.DispatcherCallback(() =>
                 {
                     buttonWindow.Hide();
-                    suggesstionWindow.Hide();
-                    suggesstionWindow.Clear();
+                    suggestionWindow.Hide();
+                    suggestionWindow.Clear();
                 });
             }
                 
@@ -167,7 +167,7 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
             UiDispatcher.DispatcherCallback(() =>
             {
                 buttonWindow.Show();
-                suggesstionWindow.Show();
+                suggestionWindow.Show();
             });
         }
 
@@ -176,13 +176,13 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
             UiDispatcher.DispatcherCallback(() =>
             {
                 buttonWindow.Hide();
-                suggesstionWindow.Hide();
+                suggestionWindow.Hide();
             });
         }
 
         internal void ChangeCurrentFrame(System.Drawing.Image image)
         {
-            UiDispatcher.DispatcherCallback(() => { suggesstionWindow.ChangeStreamFrame(image); });
+            UiDispatcher.DispatcherCallback(() => { suggestionWindow.ChangeStreamFrame(image); });
         }
 
         internal static void TakePhoto()
@@ -192,9 +192,9 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
                 ApiPredictResponse predict = _observer.TakePhoto(CurrentOrder.Value);
                 UiDispatcher.DispatcherCallback( () =>
                     {
-                        suggesstionWindow.Clear();
-                        suggesstionWindow.Initiaze(predict);
-                        suggesstionWindow.ShowView();
+                        suggestionWindow.Clear();
+                        suggestionWindow.Initialize(predict);
+                        suggestionWindow.ShowView();
                     }
                 );
             }
@@ -204,9 +204,9 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
         {
             var res = UiDispatcher.DispatcherCallback<System.Collections.Generic.List<ApiOrderItem>>(() =>
             {
-                suggesstionWindow.Hide();
-                System.Collections.Generic.List<ApiOrderItem> items = suggesstionWindow.ReturnItems();
-                suggesstionWindow.Clear();
+                suggestionWindow.Hide();
+                System.Collections.Generic.List<ApiOrderItem> items = suggestionWindow.ReturnItems();
+                suggestionWindow.Clear();
                 return items;
             });
             return res;

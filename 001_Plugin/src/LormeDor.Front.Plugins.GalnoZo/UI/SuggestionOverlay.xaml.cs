@@ -30,7 +30,7 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
             suggestion.ItemsSource = Suggestions;
         }
 
-        public void Initiaze(ApiPredictResponse prediction)
+        public void Initialize(ApiPredictResponse prediction)
         {
             VisiblePopup.Visibility = Visibility.Hidden;
             HiddenPopup.Visibility = Visibility.Visible;

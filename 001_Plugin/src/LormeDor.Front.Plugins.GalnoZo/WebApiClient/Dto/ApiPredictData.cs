@@ -6,7 +6,7 @@ namespace LormeDor.Front.Plugins.GalnoZo.WebApiClient.Dto
 	public class ApiPredictData
 	{
 		[JsonProperty("timestamp")]
-		public string Timestmap { get; set; }
+		public string Timestamp { get; set; }
 
 		[JsonProperty("image")]
 		public string ImageBase64 { get; set; }
