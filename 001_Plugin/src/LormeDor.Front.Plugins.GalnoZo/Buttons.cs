@@ -15,8 +15,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
 
 		public Buttons()
 		{
-			var button1 = PluginContext.Integration.AddButton(new Resto.Front.Api.UI.Button("GalnoZo: Выгрузка меню", SyncMenu));
-			this._subscriptions.Add((IDisposable) button1);
+			this._subscriptions.Add(PluginContext.Integration.AddButton(new Resto.Front.Api.UI.Button("GalnoZo: Выгрузка меню", SyncMenu)));
 		}
 
 		private static void SyncMenu(IViewManager viewManager, IReceiptPrinter receiptPrinter)

@@ -51,7 +51,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
 			}
 			catch (Exception)
 			{}
-			_orderObserver = new Observer(ref _checkinCache, ref _purchaseCache);
+			_orderObserver = new Observer(_checkinCache, _purchaseCache);
 			this._subscriptions.Add(_orderObserver);
 
 			PluginContext.Log.Info("GalnoZo Plugin started");

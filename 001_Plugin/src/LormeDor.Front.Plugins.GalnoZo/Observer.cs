@@ -33,7 +33,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
         private static readonly object ImageLock = new object();
         private static VideoCaptureDevice Device;
 
-        public Observer(ref OrderCheckinCache checkinCache, ref OrderCheckinCache purchaseCache)
+        public Observer(OrderCheckinCache checkinCache, OrderCheckinCache purchaseCache)
         {
 	        PluginContext.Log.Info("Initializing Observer");
 			_subscriptions = new List<IDisposable>();
@@ -122,7 +122,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
             {
                 if (_checkinCache.Contains(order.Id))
                 {
-                    var orderCheckinCache = _checkinCache.GetById(order.Id);
+                    var orderCheckin = _checkinCache.GetById(order.Id);
                     var recommendItems = _overlay.ReturnItems();
                     try
 					{
@@ -130,13 +130,13 @@ namespace LormeDor.Front.Plugins.GalnoZo
 						{
 							var editSession = operationService.CreateEditSession();
 							var productsToRemove = new List<WebApiClient.Dto.ApiOrderItem>();
-							var itwas = false;
+							var productsAdded = false;
                             foreach (var apiOrderItem in recommendItems)
                             {
                                 var product = PluginContext.Operations.TryGetProductById(apiOrderItem.Id);
                                 if (product != null)
                                 {
-	                                itwas = true;
+	                                productsAdded = true;
 	                                editSession.AddOrderProductItem(1m, product, order, order.Guests.First(), null);
                                 }
                                 else
@@ -144,7 +144,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
 	                                productsToRemove.Add(apiOrderItem);
                                 }
                             }
-                            if(itwas)
+                            if(productsAdded)
                                  operationService.SubmitChanges(PluginContext.Operations.GetCredentials(), editSession);
                             
                             if (productsToRemove.Any())
@@ -163,7 +163,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
 						PluginContext.Operations.AddNotificationMessage("Произошла ошибка при переносе продуктов в заказ, смотрите лог для подробной информации");
 						PluginContext.Log.Error($"Got error while trying to add items to order {order.Id}", exception);
 					}
-					orderCheckinCache.ItemsToAdd = new List<WebApiClient.Dto.ApiOrderItem>();
+					orderCheckin.ItemsToAdd = new List<WebApiClient.Dto.ApiOrderItem>();
                     if (Device != null)
                     {
 	                    var img = CloneImage();
@@ -172,15 +172,15 @@ namespace LormeDor.Front.Plugins.GalnoZo
 		                    MemoryStream ms = new MemoryStream();
 		                    img.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
 		                    var bytes = ms.ToArray();
-		                    orderCheckinCache.Photo = bytes; 
+		                    orderCheckin.Photo = bytes; 
 	                    }
                     }
                     else
                     {
-	                    GalnoZoApiClient.TakePhoto(orderCheckinCache.SessionId);
+	                    GalnoZoApiClient.TakePhoto(orderCheckin.SessionId);
                     }
                     
-                    _checkinCache.AddOrUpdate(order.Id, orderCheckinCache);
+                    _checkinCache.AddOrUpdate(order.Id, orderCheckin);
                 }
                 
             }
@@ -217,7 +217,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
 		        {
 			        if (_checkinCache.Contains(order.Id))
 			        {
-				        var orderCheckinCache = _checkinCache.GetById(order.Id);
+				        var orderCheckin = _checkinCache.GetById(order.Id);
 				        ApiPredictResponse predict    = null;
 				        if (Device != null)
 				        {
@@ -225,15 +225,15 @@ namespace LormeDor.Front.Plugins.GalnoZo
 					        MemoryStream ms = new MemoryStream();
 					        img.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
 					        var bytes = ms.ToArray();
-					        orderCheckinCache.Photo = bytes;
-					        predict = GalnoZoApiClient.PostPredictWithPhoto(orderCheckinCache.SessionId, orderCheckinCache.Photo);
+					        orderCheckin.Photo = bytes;
+					        predict = GalnoZoApiClient.PostPredictWithPhoto(orderCheckin.SessionId, orderCheckin.Photo);
                         }
 				        else
 				        {
-					        GalnoZoApiClient.TakePhoto(orderCheckinCache.SessionId);
-					        predict = GalnoZoApiClient.PostPredict(orderCheckinCache.SessionId);
+					        GalnoZoApiClient.TakePhoto(orderCheckin.SessionId);
+					        predict = GalnoZoApiClient.PostPredict(orderCheckin.SessionId);
 				        }
-				        orderCheckinCache.PredictPhoto = predict.Data.ImageBase64;
+				        orderCheckin.PredictPhoto = predict.Data.ImageBase64;
 				        var predictImage = ImageHelper.FromBase64String(predict.Data.ImageBase64);   
 				        return predict;
 			        }
@@ -300,11 +300,11 @@ namespace LormeDor.Front.Plugins.GalnoZo
 				    {
 					    if (!_purchaseCache.Contains(order.Id))
 					    {
-						    var newCachedOrder = GalnoZoApiClient.OpenSession();
-						    var newOrder = new OrderCheckin {SessionId = newCachedOrder.Data.Id};
-						    GalnoZoApiClient.ConfirmSession(order, newOrder.SessionId);
-						    GalnoZoApiClient.CloseSession(newOrder.SessionId);
-						    _purchaseCache.AddOrUpdate(order.Id, newOrder);
+						    var openSession = GalnoZoApiClient.OpenSession();
+						    var newCachedOrder = new OrderCheckin {SessionId = openSession.Data.Id};
+						    GalnoZoApiClient.ConfirmSession(order, newCachedOrder.SessionId);
+						    GalnoZoApiClient.CloseSession(newCachedOrder.SessionId);
+						    _purchaseCache.AddOrUpdate(order.Id, newCachedOrder);
 					    }
 				    }
 			    }
@@ -336,9 +336,9 @@ namespace LormeDor.Front.Plugins.GalnoZo
 				    {
 					    if (!_checkinCache.Contains(order.Id))
 					    {
-						    var newCachedOrder = GalnoZoApiClient.OpenSession();
-						    var newOrder = new OrderCheckin {SessionId = newCachedOrder.Data.Id};
-						    _checkinCache.AddOrUpdate(order.Id, newOrder);
+						    var openSession = GalnoZoApiClient.OpenSession();
+						    var newCachedOrder = new OrderCheckin {SessionId = openSession.Data.Id};
+						    _checkinCache.AddOrUpdate(order.Id, newCachedOrder);
 					    }
 				    }
 			    }

@@ -245,9 +245,9 @@ namespace LormeDor.Front.Plugins.GalnoZo.WebApiClient
 			PluginContext.Log.Info(responseString);
 			PluginContext.Log.Info("---------------------");
 
-			var sessionResult = JsonConvert.DeserializeObject<ApiGetMenuResponse>(responseString);
+			var menuResult = JsonConvert.DeserializeObject<ApiGetMenuResponse>(responseString);
 
-			return sessionResult;
+			return menuResult;
 		}
 
 		public static ApiResponse PostCurrentMenu(List<Resto.Front.Api.Data.Assortment.IProduct> products)
