@@ -74,13 +74,13 @@ namespace LormeDor.Plugins.Invoicebox
                 };
                 basketItemsInvoiceBox.Add(basketItem);
 
-                foreach (var cb in item.Modifiers)
+                foreach (var modifier in item.Modifiers)
                 {
                     double modifiersAmountWithOutVat = 0;
                     var modifiersTaxCode = "";
                     double modifiersTotalVatAmount = 0;
 
-                    switch (cb.TaxPercent)
+                    switch (modifier.TaxPercent)
                     {
                         // amountWithOutVat - цена без ндс
                         // taxCode - Ставка НДС для товара или отсутствие ставки НДС для товара
@@ -88,35 +88,35 @@ namespace LormeDor.Plugins.Invoicebox
                         case 0:
                             modifiersTaxCode = "RUS_VAT0";
                             modifiersTotalVatAmount = 0;
-                            modifiersAmountWithOutVat = Math.Round(Convert.ToDouble(cb.Price), 2);
+                            modifiersAmountWithOutVat = Math.Round(Convert.ToDouble(modifier.Price), 2);
                             break;
                         case 10:
                             modifiersTaxCode = "RUS_VAT10";
-                            modifiersAmountWithOutVat = Math.Round(Convert.ToDouble(cb.Price) / 1.10, 2);
-                            modifiersTotalVatAmount = Math.Round((Convert.ToDouble(cb.Price) - modifiersAmountWithOutVat) * Convert.ToDouble(cb.Amount), 2);
+                            modifiersAmountWithOutVat = Math.Round(Convert.ToDouble(modifier.Price) / 1.10, 2);
+                            modifiersTotalVatAmount = Math.Round((Convert.ToDouble(modifier.Price) - modifiersAmountWithOutVat) * Convert.ToDouble(modifier.Amount), 2);
                             break;
                         case 20:
                             modifiersTaxCode = "RUS_VAT20";
-                            modifiersAmountWithOutVat = Math.Round(Convert.ToDouble(cb.Price) / 1.20, 2);
-                            modifiersTotalVatAmount = Math.Round((Convert.ToDouble(cb.Price) - modifiersAmountWithOutVat) * Convert.ToDouble(cb.Amount), 2);
+                            modifiersAmountWithOutVat = Math.Round(Convert.ToDouble(modifier.Price) / 1.20, 2);
+                            modifiersTotalVatAmount = Math.Round((Convert.ToDouble(modifier.Price) - modifiersAmountWithOutVat) * Convert.ToDouble(modifier.Amount), 2);
                             break;
                         default:
                             modifiersTaxCode = "VATNONE";
-                            modifiersAmountWithOutVat = Math.Round(Convert.ToDouble(cb.Price), 2);
+                            modifiersAmountWithOutVat = Math.Round(Convert.ToDouble(modifier.Price), 2);
                             modifiersTotalVatAmount = 0;
                             break;
                     }
 
                     var basketModifiersItem = new BasketItem
                     {
-                        Sku = cb.ItemId.ToString(),
-                        Name = cb.Name,
-                        Quantity = Convert.ToDouble(cb.Amount),
-                        Amount = Convert.ToDouble(cb.Price),
+                        Sku = modifier.ItemId.ToString(),
+                        Name = modifier.Name,
+                        Quantity = Convert.ToDouble(modifier.Amount),
+                        Amount = Convert.ToDouble(modifier.Price),
                         Measure = "шт",
                         MeasureCode = "796",
                         AmountWoVat = modifiersAmountWithOutVat,
-                        TotalAmount = Math.Round(Convert.ToDouble(cb.Price * cb.Amount), 2),
+                        TotalAmount = Math.Round(Convert.ToDouble(modifier.Price * modifier.Amount), 2),
                         TotalVatAmount = modifiersTotalVatAmount,
                         VatCode = modifiersTaxCode,
                         Type = "commodity",
@@ -163,7 +163,7 @@ namespace LormeDor.Plugins.Invoicebox
         public static List<Item> GetItems(IOrder rawOrder)
         {
             var orderItems = new List<Item>();
-            var sale = (1) - ((rawOrder.FullSum - rawOrder.ResultSum + rawOrder.ProcessedPaymentsSum) * 100 / rawOrder.FullSum / 100);
+            var sale = 1 - ((rawOrder.FullSum - rawOrder.ResultSum + rawOrder.ProcessedPaymentsSum) * 100 / rawOrder.FullSum / 100);
             PluginContext.Log.Info($"СКИДКА _________ {sale}");
             foreach (var orderItem in rawOrder.Items.ToList())
             {

@@ -51,7 +51,7 @@ namespace LormeDor.Plugins.Invoicebox
         public static string TextAfterFooter = "InvoiceBox";
         public static PaymentProcessor InvoicePaymentProcessor;
         private readonly CompositeDisposable _subscriptions;
-        private readonly OrderService _helper;
+        private readonly OrderService _orderService;
         private static WebSocketClient _webSocket;
         private static AuthWpf DialogAuth { get; set; }
         private static ActivationWpf DialogAct { get; set; }
@@ -60,10 +60,10 @@ namespace LormeDor.Plugins.Invoicebox
         {
             try
             {
-                InvoiceBoxOrderType = CheckToContainsInvoiceBoxOrderType();
+                InvoiceBoxOrderType = GetInvoiceBoxOrderType();
                 InvoicePaymentProcessor = new PaymentProcessor();
                 ManualPaymentType = GetManualPaymentType();
-                ExternalPayType = GetExternallPaymentType();
+                ExternalPayType = GetExternalPaymentType();
 
                 if (InvoiceBoxOrderType is null)
                 {
@@ -84,7 +84,7 @@ namespace LormeDor.Plugins.Invoicebox
                 //Регистрация меркента
                 subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(
                     "Инвойсбокс: Регистрация в системе",
-                    RegistryNewMerchant));
+                    RegisterNewMerchant));
 
                 //активация
                 subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(
@@ -134,9 +134,9 @@ namespace LormeDor.Plugins.Invoicebox
                 CreateChequeJson();
                 StartWs();
 
-                _helper = new OrderService();
+                _orderService = new OrderService();
 
-                Timer.SetTimer(new System.Threading.Timer(state => _helper.ProcessAllOrders()));
+                Timer.SetTimer(new System.Threading.Timer(state => _orderService.ProcessAllOrders()));
                 Timer.StartTimer(0, 1000);
 
                 Thread.Sleep(8000);
@@ -157,14 +157,14 @@ namespace LormeDor.Plugins.Invoicebox
             }
         }
 
-        private static IOrderType CheckToContainsInvoiceBoxOrderType()
+        private static IOrderType GetInvoiceBoxOrderType()
         {
             return PluginContext.Operations.GetOrderTypes()
                 .FirstOrDefault(oT => oT.IsActive && oT.Name.Trim()
                     .Equals(OrderTypeName, StringComparison.OrdinalIgnoreCase));
         }
 
-        private static IPaymentType GetExternallPaymentType()
+        private static IPaymentType GetExternalPaymentType()
         {
             try
             {
@@ -226,7 +226,7 @@ namespace LormeDor.Plugins.Invoicebox
 
         public static TriggerNote CheckPaymentAndWebSocket()
         {
-            ExternalPayType = GetExternallPaymentType();
+            ExternalPayType = GetExternalPaymentType();
             if (ExternalPayType == null || ExternalPayType.IsHidden)
             {
                 PluginContext.Operations.AddErrorMessage(
@@ -418,7 +418,7 @@ namespace LormeDor.Plugins.Invoicebox
             });
         }
 
-        private void RegistryNewMerchant((IViewManager, IReceiptPrinter) obj)
+        private void RegisterNewMerchant((IViewManager, IReceiptPrinter) obj)
         {
             UiDispatcher.DispatcherCallback(() =>
             {
@@ -435,7 +435,7 @@ namespace LormeDor.Plugins.Invoicebox
         {
             _subscriptions?.Dispose();
             _webSocket?.Disconnect();
-            _helper?.Dispose();
+            _orderService?.Dispose();
         }
     }
 }

@@ -152,8 +152,8 @@ namespace LormeDor.Plugins.Invoicebox
         var request = e.Data;
         if (e.Data.Contains("updateOrder"))
         {
-          var curentMethod = JsonConvert.DeserializeObject<RpcMethodDto<UpdateOrderMethodDto>>(request);
-          request = JsonConvert.SerializeObject(curentMethod);
+          var updateOrder = JsonConvert.DeserializeObject<RpcMethodDto<UpdateOrderMethodDto>>(request);
+          request = JsonConvert.SerializeObject(updateOrder);
         }
         else if (e.Data.Contains("getStatus"))
         {
@@ -177,10 +177,10 @@ namespace LormeDor.Plugins.Invoicebox
 
         if (result.Contains("EntityAlreadyInUseException catched"))
           return;
-        var authRequestData = Encoding.UTF8.GetBytes(result);
+        var resultData = Encoding.UTF8.GetBytes(result);
         if (_ws.ReadyState == WebSocketState.Open)
         {
-          _ws.Send(authRequestData);
+          _ws.Send(resultData);
         }
         if (!e.Data.Contains("GetCurrentTime"))
         {

@@ -62,7 +62,7 @@ namespace LormeDor.Plugins.Invoicebox.RPCMethods
                     var cred = PluginContext.Operations.AuthenticateByPin(Properties.AppSettings.Default.InvoiceUserPin);
                     var session = PluginContext.Operations.CreateEditSession();
                     var payTypes = PluginContext.Operations.GetPaymentTypeById(paymentType);
-                    if (order.Payments.FirstOrDefault(rce => rce.Type.Id == payTypes.Id) == null)
+                    if (order.Payments.FirstOrDefault(p => p.Type.Id == payTypes.Id) == null)
                     {
                         session.AddPaymentItem(amount, null, payTypes, order);
                         PluginContext.Operations.SubmitChanges(cred, session);
@@ -75,9 +75,9 @@ namespace LormeDor.Plugins.Invoicebox.RPCMethods
                 }
                 return true;
             }
-            catch (Exception exОякo)
+            catch (Exception ex)
             {
-                PluginContext.Log.Error("Got Error ProcessOrder", exОякo);
+                PluginContext.Log.Error("Got Error ProcessOrder", ex);
                 return false;
             }
         }

@@ -47,16 +47,16 @@ namespace LormeDor.Plugins.Invoicebox.Services
             {
                 if (ordersToPay.Count > 0)
                 {
-                    foreach (var ordersToPayKey in ordersToPay)
+                    foreach (var orderToPay in ordersToPay)
                     {
-                        var currentOrder = PluginContext.Operations.TryGetOrderById(ordersToPayKey.Key);
+                        var currentOrder = PluginContext.Operations.TryGetOrderById(orderToPay.Key);
                         if (currentOrder != null)
                         {
                             if (_currentOrder == null || _currentOrder.Id != currentOrder.Id)
                             {
-                                if (ProcessOrder(currentOrder, ordersToPayKey.Value.Key, ordersToPayKey.Value.Value))
+                                if (ProcessOrder(currentOrder, orderToPay.Value.Key, orderToPay.Value.Value))
                                 {
-                                    ordersToRemove.Add(ordersToPayKey.Key);
+                                    ordersToRemove.Add(orderToPay.Key);
                                 }
                             }
                         }
@@ -83,7 +83,7 @@ namespace LormeDor.Plugins.Invoicebox.Services
                     var iikoCredentials = InvoiceboxPlugin.InvoiceIikoUserCredentials;
                     var editSession = PluginContext.Operations.CreateEditSession();
                     var payTypes = PluginContext.Operations.GetPaymentTypeById(paymentType);
-                    var payItem = order.Payments.FirstOrDefault(rce => rce.Type.Id == payTypes.Id);
+                    var payItem = order.Payments.FirstOrDefault(p => p.Type.Id == payTypes.Id);
 
                     if (payItem == null)
                     {
