@@ -6,10 +6,6 @@ namespace LormeDor.Plugins.Invoicebox
   {
     private static System.Threading.Timer timer;
 
-    static Timer()
-    {
-    }
-
     public static void SetTimer(System.Threading.Timer timer)
     {
       Timer.timer = timer;

@@ -7,8 +7,6 @@ using System;
 
 namespace LormeDor.Plugins.Invoicebox.Utils
 {
-    using static Static;
-
     public static class Static
     {
         /// <summary>
