@@ -42,8 +42,7 @@ namespace LormeDor.Plugins.Invoicebox.Services
         {
             try
             {
-                var response = GetStatus(triggerNote, isNeedLogging);
-                return response;
+                return GetStatus(triggerNote, isNeedLogging);
             }
             catch (Exception ex)
             {
@@ -59,8 +58,7 @@ namespace LormeDor.Plugins.Invoicebox.Services
         {
             try
             {
-                var response = CreateOrderOnInvoice(order, orderIiko);
-                return response;
+                return CreateOrderOnInvoice(order, orderIiko);
             }
             catch (Exception ex)
             {
@@ -76,8 +74,7 @@ namespace LormeDor.Plugins.Invoicebox.Services
         {
             try
             {
-                var response = CancelOrderOnInvoice(order);
-                return response;
+                return CancelOrderOnInvoice(order);
             }
             catch (Exception ex)
             {
@@ -93,8 +90,7 @@ namespace LormeDor.Plugins.Invoicebox.Services
         {
             try
             {
-                var response = GetStatusOrderFromInvoice(invoiceOrderId);
-                return response;
+                return GetStatusOrderFromInvoice(invoiceOrderId);
             }
             catch (Exception ex)
             {

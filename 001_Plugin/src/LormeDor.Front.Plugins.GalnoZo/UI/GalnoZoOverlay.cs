@@ -202,14 +202,13 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
 
         internal System.Collections.Generic.List<ApiOrderItem> ReturnItems()
         {
-            var res = UiDispatcher.DispatcherCallback<System.Collections.Generic.List<ApiOrderItem>>(() =>
+            return UiDispatcher.DispatcherCallback<System.Collections.Generic.List<ApiOrderItem>>(() =>
             {
                 suggestionWindow.Hide();
                 System.Collections.Generic.List<ApiOrderItem> items = suggestionWindow.ReturnItems();
                 suggestionWindow.Clear();
                 return items;
             });
-            return res;
         }
 
         public void Dispose()

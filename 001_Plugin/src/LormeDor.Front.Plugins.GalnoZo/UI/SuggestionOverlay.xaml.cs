@@ -84,8 +84,7 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
 
         public List<ApiOrderItem> ReturnItems()
         {
-            var res = Predictions.ToList();
-            return res;
+            return Predictions.ToList();
         }
 
         public void ChangeStreamFrame(System.Drawing.Image image)
