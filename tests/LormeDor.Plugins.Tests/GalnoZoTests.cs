@@ -80,6 +80,10 @@ namespace LormeDor.Plugins.Tests
             Assert.Null(Server.CurrentSessionId);
             Assert.False(Server.GetSession(stale).IsOpen);
             Assert.Contains("GalnoZo: Выгрузка меню", _host.Buttons);
+
+            // A restart finds no open session: the failed lookup is logged.
+            Load();
+            Assert.Contains(_host.Log.Lines, l => l.Contains("Got error while checking the open GalnoZo session"));
         }
 
         [Fact]

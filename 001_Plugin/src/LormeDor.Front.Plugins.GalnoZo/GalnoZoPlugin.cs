@@ -49,8 +49,10 @@ namespace LormeDor.Front.Plugins.GalnoZo
 					GalnoZoApiClient.CloseSession(openSession.Data.Id);
 				}
 			}
-			catch (Exception)
-			{}
+			catch (Exception e)
+			{
+				PluginContext.Log.Error("Got error while checking the open GalnoZo session", e);
+			}
 			_orderObserver = new Observer(_checkinCache, _purchaseCache);
 			this._subscriptions.Add(_orderObserver);
 

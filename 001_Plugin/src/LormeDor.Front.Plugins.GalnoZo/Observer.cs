@@ -53,7 +53,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
 			if(videoDevices.Count > 0)
 			{
 				Device = new VideoCaptureDevice(videoDevices[0].MonikerString);
-				var resolution = Device.VideoCapabilities.OrderByDescending(p => p.FrameSize.Width).ThenByDescending(p => p.FrameSize.Width).First();
+				var resolution = Device.VideoCapabilities.OrderByDescending(p => p.FrameSize.Width).ThenByDescending(p => p.FrameSize.Height).First();
 				Device.VideoResolution = resolution;
 				Device.NewFrame += Video_NewFrame;
 				Device.Start();
@@ -71,7 +71,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
 			        if(videoDevices.Count > 0)
 			        {
 				        Device = new VideoCaptureDevice(videoDevices[0].MonikerString);
-				        var resolution = Device.VideoCapabilities.OrderByDescending(p => p.FrameSize.Width).ThenByDescending(p => p.FrameSize.Width).First();
+				        var resolution = Device.VideoCapabilities.OrderByDescending(p => p.FrameSize.Width).ThenByDescending(p => p.FrameSize.Height).First();
 				        Device.VideoResolution = resolution;
 				        Device.NewFrame += Video_NewFrame;
 				        Device.Start();
@@ -219,9 +219,8 @@ namespace LormeDor.Front.Plugins.GalnoZo
 			        {
 				        var orderCheckin = _checkinCache.GetById(order.Id);
 				        ApiPredictResponse predict    = null;
-				        if (Device != null)
+				        if (Device != null && CloneImage() is Image img)
 				        {
-					        var img = CloneImage();
 					        MemoryStream ms = new MemoryStream();
 					        img.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
 					        var bytes = ms.ToArray();
@@ -234,7 +233,7 @@ namespace LormeDor.Front.Plugins.GalnoZo
 					        predict = GalnoZoApiClient.PostPredict(orderCheckin.SessionId);
 				        }
 				        orderCheckin.PredictPhoto = predict.Data.ImageBase64;
-				        var predictImage = ImageHelper.FromBase64String(predict.Data.ImageBase64);   
+				        ImageHelper.FromBase64String(predict.Data.ImageBase64)?.Dispose();
 				        return predict;
 			        }
 			        var openSession = GalnoZoApiClient.OpenSession();
@@ -253,13 +252,13 @@ namespace LormeDor.Front.Plugins.GalnoZo
 					        newPredict = GalnoZoApiClient.PostPredictWithPhoto(newCachedOrder.SessionId, newCachedOrder.Photo);
 				        }
 			        }
-			        else
+			        if (newPredict == null)
 			        {
 				        GalnoZoApiClient.TakePhoto(newCachedOrder.SessionId);
 				        newPredict = GalnoZoApiClient.PostPredict(newCachedOrder.SessionId);
 			        }
 			        newCachedOrder.PredictPhoto = newPredict.Data.ImageBase64;
-			        var newPredictImage = ImageHelper.FromBase64String(newPredict.Data.ImageBase64);
+			        ImageHelper.FromBase64String(newPredict.Data.ImageBase64)?.Dispose();
 			        return newPredict;
 		        }
 		        catch (Exception e)

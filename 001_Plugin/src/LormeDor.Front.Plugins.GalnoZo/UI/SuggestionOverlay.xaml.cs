@@ -41,7 +41,7 @@ namespace LormeDor.Front.Plugins.GalnoZo.UI
 
             if (prediction != null)
             {
-                var image = ImageHelper.FromBase64String(prediction.Data.ImageBase64);
+                using (var image = ImageHelper.FromBase64String(prediction.Data.ImageBase64))
                 if (image != null)
                 {
                     using (var memory = new MemoryStream())
