@@ -122,12 +122,12 @@ namespace LormeDor.Plugins.Invoicebox
 
                 if (IsMainTerminal)
                 {
-                    PluginContext.Notifications.OrderChanged
+                    subscriptions.Add(PluginContext.Notifications.OrderChanged
                         .Where(x => InvoiceboxDb.Contains(x.Entity.Id) && x.Entity.OrderType.Name != InvoiceBoxOrderType.Name)
                         .Subscribe(x =>
                         {
                             OrderService.OrderTypeChanged(x.Entity);
-                        });
+                        }));
                 }
 
                 //Действия с подключением
@@ -275,7 +275,7 @@ namespace LormeDor.Plugins.Invoicebox
                 else
                 {
                     InvoiceBoxService.GetStatusInvoice(boxServerStatus, true);
-                    var descriptionXel = MakeDescription(ChequeInfo.DataInvoicebox.Settings.FailedMessage);
+                    var descriptionXel = MakeDescription(ChequeInfo?.DataInvoicebox.Settings.FailedMessage);
                     elem.Add(descriptionXel);
                 }
 
@@ -347,7 +347,7 @@ namespace LormeDor.Plugins.Invoicebox
                 {
                     new ChequeLine()
                     {
-                        Text = ChequeInfo.DataInvoicebox.Settings.QrDescription,
+                        Text = ChequeInfo?.DataInvoicebox.Settings.QrDescription ?? string.Empty,
                         FontSize = chequeContent.ChequeLineAfter.Last().FontSize
                     }
                 }));

@@ -71,6 +71,18 @@ namespace LormeDor.Plugins.Tests
             Assert.Equal(invoice.Amount, invoice.BasketItems.Sum(b => b.TotalAmount));
             Assert.Equal(40.5m, invoice.VatAmount);
             Assert.Equal(invoice.Id, InvoiceboxDb.GetInvoiceboxOrderId(order.Id));
+
+            // The settings check at the start failed: the link is printed all the same.
+            var settings = InvoiceboxPlugin.ChequeInfo;
+            InvoiceboxPlugin.ChequeInfo = null;
+            try
+            {
+                Assert.NotNull(_f.Host.PrintBill(_f.NewOrder()).Single().AfterFooter.Element("qrcode"));
+            }
+            finally
+            {
+                InvoiceboxPlugin.ChequeInfo = settings;
+            }
         }
 
         [Fact]
@@ -97,6 +109,19 @@ namespace LormeDor.Plugins.Tests
             Assert.Null(footer.Element("qrcode"));
             Assert.Contains(_f.Merchant.FailedMessage, footer.Value);
             Assert.Equal("apiConnectionError", _f.Server.StatusReports.Last().TriggerNote);
+
+            // The settings check at the start failed: the bill is printed, with no order error sent.
+            var settings = InvoiceboxPlugin.ChequeInfo;
+            InvoiceboxPlugin.ChequeInfo = null;
+            try
+            {
+                Assert.NotNull(_f.Host.PrintBill(_f.NewOrder()).Single().AfterFooter);
+                Assert.Equal("apiConnectionError", _f.Server.StatusReports.Last().TriggerNote);
+            }
+            finally
+            {
+                InvoiceboxPlugin.ChequeInfo = settings;
+            }
             _f.Server.GateOpen = true;
             Front.WaitFor(() => _f.Host.Log.Lines.Skip(from).Any(l => l.Contains("Connection restored!")));
         }

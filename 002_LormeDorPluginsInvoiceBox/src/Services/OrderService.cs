@@ -184,7 +184,7 @@ namespace LormeDor.Plugins.Invoicebox.Services
             {
                 if (ex is EntityAlreadyInUseException)
                 {
-                    PluginContext.Log.WarnFormat("Got Error in ScreenChanged Subscriber", ex);
+                    PluginContext.Log.WarnFormat("Got Error in ScreenChanged Subscriber: {0}", ex);
                 }
                 else
                 {

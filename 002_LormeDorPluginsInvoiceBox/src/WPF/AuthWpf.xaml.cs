@@ -39,7 +39,7 @@ namespace LormeDor.Plugins.Invoicebox.WPF
           };
           ApiClient.Invite(registration);
           this.Close();
-          PluginContext.Operations.AddNotificationMessage($"Подключение к системе Invoicebox", $"Вам было отправленно письмо на почту {email.Text}");
+          PluginContext.Operations.AddNotificationMessage($"Вам было отправленно письмо на почту {email.Text}", $"Подключение к системе Invoicebox");
         }
         else
         {
@@ -49,7 +49,7 @@ namespace LormeDor.Plugins.Invoicebox.WPF
       catch (Exception exception)
       {
         this.Close();
-        PluginContext.Operations.AddErrorMessage($"Подключение к системе Invoicebox", $"Произошла ошибка, обратитесь в поддержку");
+        PluginContext.Operations.AddErrorMessage($"Произошла ошибка, обратитесь в поддержку", $"Подключение к системе Invoicebox");
         PluginContext.Log.Error($"{exception}");
       }
     }
