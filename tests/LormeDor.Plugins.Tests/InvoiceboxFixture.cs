@@ -72,6 +72,21 @@ namespace LormeDor.Plugins.Tests
             return Server.Orders.Values.Last(o => o.MerchantOrderId == order.Id.ToString());
         }
 
+        /// <summary>The bill's footer as printed when the settings check at the start failed (no ChequeInfo).</summary>
+        public System.Xml.Linq.XElement BillWithoutStartSettings(Order order)
+        {
+            var settings = InvoiceboxPlugin.ChequeInfo;
+            InvoiceboxPlugin.ChequeInfo = null;
+            try
+            {
+                return Host.PrintBill(order).Single().AfterFooter;
+            }
+            finally
+            {
+                InvoiceboxPlugin.ChequeInfo = settings;
+            }
+        }
+
         public bool Said(string text) => Host.Messages.Has(Host, text);
 
         public void Dispose()

@@ -73,16 +73,7 @@ namespace LormeDor.Plugins.Tests
             Assert.Equal(invoice.Id, InvoiceboxDb.GetInvoiceboxOrderId(order.Id));
 
             // The settings check at the start failed: the link is printed all the same.
-            var settings = InvoiceboxPlugin.ChequeInfo;
-            InvoiceboxPlugin.ChequeInfo = null;
-            try
-            {
-                Assert.NotNull(_f.Host.PrintBill(_f.NewOrder()).Single().AfterFooter.Element("qrcode"));
-            }
-            finally
-            {
-                InvoiceboxPlugin.ChequeInfo = settings;
-            }
+            Assert.NotNull(_f.BillWithoutStartSettings(_f.NewOrder()).Element("qrcode"));
         }
 
         [Fact]
@@ -111,17 +102,8 @@ namespace LormeDor.Plugins.Tests
             Assert.Equal("apiConnectionError", _f.Server.StatusReports.Last().TriggerNote);
 
             // The settings check at the start failed: the bill is printed, with no order error sent.
-            var settings = InvoiceboxPlugin.ChequeInfo;
-            InvoiceboxPlugin.ChequeInfo = null;
-            try
-            {
-                Assert.NotNull(_f.Host.PrintBill(_f.NewOrder()).Single().AfterFooter);
-                Assert.Equal("apiConnectionError", _f.Server.StatusReports.Last().TriggerNote);
-            }
-            finally
-            {
-                InvoiceboxPlugin.ChequeInfo = settings;
-            }
+            Assert.NotNull(_f.BillWithoutStartSettings(_f.NewOrder()));
+            Assert.Equal("apiConnectionError", _f.Server.StatusReports.Last().TriggerNote);
             _f.Server.GateOpen = true;
             Front.WaitFor(() => _f.Host.Log.Lines.Skip(from).Any(l => l.Contains("Connection restored!")));
         }
